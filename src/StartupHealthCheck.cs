@@ -19,6 +19,15 @@ namespace Sellerix.HealthCheck
             set => _isReady = value;
         }
 
+        /// <summary>
+        /// True once IsReady is set; until then false, with a message that the application is still starting.
+        /// </summary>
+        public bool HasFinished(out string message)
+        {
+            message = _isReady ? string.Empty : "The application is still starting.";
+            return _isReady;
+        }
+
         public Task<HealthCheckResult> CheckHealthAsync(
             HealthCheckContext context,
             CancellationToken cancellationToken = default)
