@@ -4,6 +4,7 @@ using Microsoft.AspNetCore.Routing;
 using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
 using RabbitMQ.Client;
 using Sellerix.EnumerableExtensions;
 
@@ -243,7 +244,7 @@ namespace Sellerix.HealthCheck
         private static void InitializeReadyState(this IApplicationBuilder app)
         {
             var appServices = app.ApplicationServices;
-            var lifetime = appServices.GetRequiredService<Microsoft.Extensions.Hosting.IHostApplicationLifetime>();
+            var lifetime = appServices.GetRequiredService<IHostApplicationLifetime>();
 
             // Fires once after the host has started; nothing sets IsReady back to false.
             lifetime.ApplicationStarted.Register(() =>
